@@ -6,7 +6,6 @@ using Microsoft.Build.Utilities;
 using Microsoft.Build.Framework;
 using Compiler;
 using System.Linq;
-using Project;
 using System.Windows.Forms;
 namespace Compiler
 {

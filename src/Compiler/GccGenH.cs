@@ -10,7 +10,6 @@ using System.Windows.Forms;
 
 using Microsoft.Build.Framework;
 using Microsoft.Build.Utilities;
-using ESLoad;
 using Newtonsoft.Json;
 
 

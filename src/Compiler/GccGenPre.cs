@@ -6,7 +6,6 @@ using System.IO;
 using System.Text.RegularExpressions;
 using Microsoft.Build.Utilities;
 using Microsoft.Build.Framework;
-using ST.Frameworks.CommandLine;
 namespace Compiler
 {
     public class GccGenPre : Microsoft.Build.Utilities.Task
@@ -738,7 +737,7 @@ namespace Compiler
         public int Line;
         public string Information;
         public string Code;
-        public ErrorInfo(string Type, string FileName, int Line, int Column, string Information, string Code)
+        public ErrorInfo(string Type, string FileName, int Line, int Column, string Information, string Code = "")
         {
             this.Type = Type;
             // Doubled backslashes are collapsed first, then forward slashes are turned into
