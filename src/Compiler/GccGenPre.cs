@@ -329,10 +329,11 @@ namespace Compiler
         }
 
         /// <summary>
-        /// Matches an absolute Windows path, drive letters C to Z only, that ends in a .c, .h or .s
-        /// extension. Relative paths and paths on drives A or B are not picked up.
+        /// Matches an absolute Windows path, drive letters C to Z only, or an absolute path of this
+        /// host without spaces, that ends in a .c, .h or .s extension. Relative paths and paths on
+        /// drives A or B are not picked up.
         /// </summary>
-        private Regex FileRegex = new Regex(@"[C-Zc-z]:[\\\w\.\s\-/]+\.[cChHsS]", System.Text.RegularExpressions.RegexOptions.Compiled);
+        private Regex FileRegex = new Regex(@"[C-Zc-z]:[\\\w\.\s\-/]+\.[cChHsS]|/[\w\.\-/]+\.[cChHsS]", System.Text.RegularExpressions.RegexOptions.Compiled);
         // 资源占用比较大，不建议经常while(1)每次循环
         private string[] GetIsolateFile(string line)
         {

@@ -257,7 +257,7 @@ using MessagePrint = Action<CProcess>;
                 Configuration.OptimizationLevel = Configuration.SearchOptions("GCCOptimizationSelect").paraname + Configuration.SearchOptions("GCCOptimizationSelect").defaultval;
             }
             cparam = cparam + " -" + Configuration.OptimizationLevel + " ";
-            cparam += " -mno-global-merge";
+            cparam += " -mno-global-merge ";
             if (CExtraOption != null) cparam = cparam + CExtraOption + " ";
             if (Configuration.processor == "Cortex-M0")
             {
@@ -716,10 +716,10 @@ using MessagePrint = Action<CProcess>;
         }
 
         /// <summary>
-        /// Matches a "file:line:" header line that has no column. The file must have a drive letter
+        /// Matches a "file:line:" header line that has no column. The file may have a drive letter
         /// and end in .h, .c or .s in either case.
         /// </summary>
-        Regex llvmerrh = new Regex(@"[\w\s]*(?<file>[\w]:[\\\w\s\.\$\^\{\[\(\)\]\}\+/-]+\.[HhCcSs]):(?<line>\d+):$", RegexOptions.Compiled);
+        Regex llvmerrh = new Regex(@"[\w\s]*(?<file>([\w]:)?[\\\w\s\.\$\^\{\[\(\)\]\}\+/-]+\.[HhCcSs]):(?<line>\d+):$", RegexOptions.Compiled);
         /// <summary>
         /// Matches a tool-level "name: error: message" line that names no source position.
         /// </summary>
@@ -728,7 +728,7 @@ using MessagePrint = Action<CProcess>;
         /// Matches "file:line:col:" followed by an optional error or warning tag and the message
         /// text.
         /// </summary>
-        Regex llvmerrl = new Regex(@"[\w\s]*(?<file>[\w]:[\\\w\s\.\$\^\{\[\(\)\]\}\+/-]+\.[HhCcSs]):(?<line>\d+):(?<col>\d+):(?<err>[\w\s]*[Ee]rror\s*:)?(?<war>\s*warning\s*:)?(?<msg>.*)", RegexOptions.Compiled);
+        Regex llvmerrl = new Regex(@"[\w\s]*(?<file>([\w]:)?[\\\w\s\.\$\^\{\[\(\)\]\}\+/-]+\.[HhCcSs]):(?<line>\d+):(?<col>\d+):(?<err>[\w\s]*[Ee]rror\s*:)?(?<war>\s*warning\s*:)?(?<msg>.*)", RegexOptions.Compiled);
         public void LLVMPrint(CProcess cp)
         {
             try
@@ -835,7 +835,7 @@ using MessagePrint = Action<CProcess>;
         /// In GCC output the line and column are optional and may carry spaces. A missing line or
         /// column becomes 0.
         /// </summary>
-        Regex gccerr=new Regex(@"[\w\s]*(?<file>[\w]:[\\\w\s\./]+\.[HhCcSs]):((?<line>\s*\d+\s*):)?((?<col>\s*\d+\s*):)?(?<err>\s*[Ee]rror\s*:)?(?<war>\s*[Ww]arning\s*:)?(?<msg>.*)", RegexOptions.Compiled);
+        Regex gccerr=new Regex(@"[\w\s]*(?<file>([\w]:)?[\\\w\s\./]+\.[HhCcSs]):((?<line>\s*\d+\s*):)?((?<col>\s*\d+\s*):)?(?<err>\s*[Ee]rror\s*:)?(?<war>\s*[Ww]arning\s*:)?(?<msg>.*)", RegexOptions.Compiled);
 
         /// <summary>
         /// Parses GCC stderr one line at a time. Each matching line is logged on its own, with no
