@@ -50,10 +50,11 @@ namespace Compiler
                 int ihr = sp.Execute();
                 while (!sp.IsExited()) System.Threading.Thread.Sleep(10);
 
-                // Tool errors are turned into logged errors by Print, so HasLoggedErrors is how a
-                // failed archive step is detected.
-                if (Log.HasLoggedErrors)
+                // Tool errors are turned into logged errors by Print; an archiver that fails without a
+                // message it can parse is caught by its exit code.
+                if (Log.HasLoggedErrors || ihr != 0)
                 {
+                    if (!Log.HasLoggedErrors) Log.LogError(string.Empty, string.Empty, string.Empty, pif.Exe, 0, 0, 0, 0, string.Format("执行失败，错误码:0x{0}", Convert.ToString(ihr, 16)));
                     this.continueSwitch = 0;
                     return false;
                 }
