@@ -106,7 +106,7 @@ namespace Compiler
 
                             p_hdasm.StartInfo.CreateNoWindow = true;
                             p_hdasm.StartInfo.UseShellExecute = false;
-                            p_hdasm.Start();
+                            ProcessInfo.HostStart(p_hdasm);
                             p_hdasm.WaitForExit();
                             // The arguments are logged after the process exits, so a hang leaves
                             // no log line for this run.
@@ -312,7 +312,7 @@ namespace Compiler
                     }
                     p_hdasm.StartInfo.CreateNoWindow = true;
                     p_hdasm.StartInfo.UseShellExecute = false;
-                    p_hdasm.Start();
+                    ProcessInfo.HostStart(p_hdasm);
                     p_hdasm.WaitForExit();
                     LogFile.LogMessage(string.Format("启动---hdasm---{0}", p_hdasm.StartInfo.Arguments));
                     if (p_hdasm.ExitCode == 0)
@@ -593,7 +593,7 @@ namespace Compiler
             Log.LogMessage(MessageImportance.High, "\r\n---idb---" + p_idb.StartInfo.Arguments + "------");
             p_idb.StartInfo.CreateNoWindow = true;
             p_idb.StartInfo.UseShellExecute = false;
-            p_idb.Start();
+            ProcessInfo.HostStart(p_idb);
             p_idb.WaitForExit();
             LogFile.LogMessage(string.Format("启动---idb---{0}", p_idb.StartInfo.Arguments));
             return p_idb.ExitCode == 0;

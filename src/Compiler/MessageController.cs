@@ -53,12 +53,9 @@ namespace Compiler
         /// </summary>
         public int Run(bool async)
         {
-            process.StartInfo.FileName = ProcessInfo.HostPath(process.StartInfo.FileName);
-            process.StartInfo.Arguments = ProcessInfo.HostPath(process.StartInfo.Arguments);
-            process.StartInfo.WorkingDirectory = ProcessInfo.HostPath(process.StartInfo.WorkingDirectory);
             try
             {
-                process.Start();
+                ProcessInfo.HostStart(process);
             }
             catch (Exception e)
             {

@@ -41,6 +41,17 @@ namespace Compiler
             if (text == null || Path.DirectorySeparatorChar == '\\') return text;
             return text.Replace('\\', '/');
         }
+
+        /// <summary>
+        /// Starts a process whose tool, arguments and working folder are given in the Windows form.
+        /// </summary>
+        public static void HostStart(Process process)
+        {
+            process.StartInfo.FileName = HostPath(process.StartInfo.FileName);
+            process.StartInfo.Arguments = HostPath(process.StartInfo.Arguments);
+            process.StartInfo.WorkingDirectory = HostPath(process.StartInfo.WorkingDirectory);
+            process.Start();
+        }
     }
 
     /// <summary>

@@ -28,6 +28,7 @@ namespace Compiler.Tests
             Directory.CreateDirectory(root);
             Shell("cp", "-a", Path.Combine(repository, "examples", sample), Path.Combine(root, "project"));
             Project = Path.Combine(root, "project", projectFile);
+            if (Directory.Exists(Output(""))) Directory.Delete(Output(""), true);
         }
 
         public string Output(string name)
