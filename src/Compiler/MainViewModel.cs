@@ -217,7 +217,7 @@ namespace Compiler
                     // 第二步：使用obj-dump解析.o文件
                     var dumpStartInfo = new ProcessStartInfo
                     {
-                        FileName = "\"" + global::Configuration.CompileOption.obj_ld + "\" ",
+                        FileName = global::Configuration.CompileOption.obj_ld,
                         Arguments = $"-t \"{FilePath}\" ",
                         RedirectStandardOutput = true,
                         UseShellExecute = false,
