@@ -99,6 +99,32 @@ namespace Compiler.Tests
         }
 
         [Fact]
+        public void CortexM0AndM7ProcessorsGetTheirOwnTargetSwitches()
+        {
+            foreach (string processor in new[] { "Cortex-M0", "Cortex-M7" })
+            {
+                using (HostRun run = new HostRun("SampleC", "SampleC.proj"))
+                {
+                    run.UseHostCopy(s => s.Replace("\"Cortex-M3\"", "\"" + processor + "\""));
+                    string log;
+                    Assert.True(run.Build(out log) == 0, log);
+                    if (processor == "Cortex-M0")
+                    {
+                        Assert.Contains("--target=armv6m-none-eabi -mcpu=cortex-m0 -c", log);
+                        Assert.Contains("--target=armv6m-none-eabi -mcpu=cortex-m0 -mfloat-abi=soft", log);
+                        Assert.Contains("thumb\\v6m", log);
+                    }
+                    else
+                    {
+                        Assert.Contains("--target=armv6m-none-eabi -mcpu=cortex-m7 -c", log);
+                        Assert.Contains(" -mcpu=cortex-m7 -c -gdwarf-3 -integrated-as", log);
+                        Assert.Contains("--target=armv7m-none-eabi -mcpu=cortex-m3 -mfloat-abi=soft", log);
+                    }
+                }
+            }
+        }
+
+        [Fact]
         public void MissingStartupFileOrCompilerStopsThePreStep()
         {
             using (HostRun run = new HostRun("SampleC", "SampleC.proj"))
