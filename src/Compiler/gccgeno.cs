@@ -716,8 +716,8 @@ using MessagePrint = Action<CProcess>;
         }
 
         /// <summary>
-        /// Matches a "file:line:" header line that has no column. The file may have a drive letter
-        /// and end in .h, .c or .s in either case.
+        /// Matches a "file:line:" header line that has no column. The file, with or without a drive
+        /// letter, ends in .h, .c or .s in either case.
         /// </summary>
         Regex llvmerrh = new Regex(@"[\w\s]*(?<file>([\w]:)?[\\\w\s\.\$\^\{\[\(\)\]\}\+/-]+\.[HhCcSs]):(?<line>\d+):$", RegexOptions.Compiled);
         /// <summary>
