@@ -67,6 +67,7 @@ namespace Compiler
         public volatile bool ErrorFinished;
         protected ProcessInfo info;
         private volatile bool exited;
+        protected int exitCode = -1;
         private readonly List<string> outputLines = new List<string>();
         private readonly List<string> errorLines = new List<string>();
 
@@ -96,7 +97,7 @@ namespace Compiler
         /// </summary>
         public bool exitFlag()
         {
-            return exited && iProcess.ExitCode == 0;
+            return exited && exitCode == 0;
         }
 
         /// <summary>
@@ -175,6 +176,7 @@ namespace Compiler
             iProcess.WaitForExit();
             outputReader.Join();
             errorReader.Join();
+            exitCode = iProcess.ExitCode;
             try
             {
                 if (info.Print != null) info.Print(this);
@@ -199,7 +201,7 @@ namespace Compiler
             int started = Start(out outputReader, out errorReader);
             if (started != 0) return started;
             Finish(outputReader, errorReader);
-            return iProcess.ExitCode;
+            return exitCode;
         }
     }
 
