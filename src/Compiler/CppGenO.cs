@@ -367,7 +367,7 @@ namespace Compiler
         public string GetRV32Parameters(ITaskItem item)
         {
             LogFile.LogMessage("生成编译参数");
-            string Para = "";
+            string Para = " -c ";
             // For RISC-V, Configuration.processor holds the -march string, and the matching -mabi
             // is derived from it.
             string abi = Util.GetRV32mabi(Configuration.processor);

@@ -88,13 +88,26 @@ namespace Compiler.Tests
             using (HostRun run = new HostRun("SampleC", "SampleC.proj"))
             {
                 run.UseHostCopy(s => s.Replace("\"Cortex-M3\"", "\"rv32imac\""));
-                run.SetProperty("ToolChainType", "TC_GCC");
-                File.WriteAllText(run.File("_startup.S"), "    .text\n    .global _start\n_start:\n    call main\n1:  j 1b\n");
+                File.WriteAllText(run.File("_startup.S"), RiscVStartup);
                 string log;
-                run.Build(out log);
+                Assert.True(run.Build(out log) == 0, log);
                 Assert.Contains("-march=rv32imac -mabi=ilp32", log);
-                Assert.True(File.Exists(run.Output("main.o")), log);
-                Assert.True(File.Exists(run.Output("_startup.o")), log);
+                Assert.True(File.Exists(run.Output("SampleC.elf")), log);
+                Assert.True(File.Exists(run.Output("SampleC.hex")), log);
+            }
+        }
+
+        internal const string RiscVStartup = "    .text\n    .global _start\n_start:\n    call main\n1:  j 1b\n";
+
+        [Fact]
+        public void Es32ccToolchainLinksWithTheMultilibFolders()
+        {
+            using (HostRun run = new HostRun("SampleC", "SampleC.proj"))
+            {
+                run.SetProperty("ToolChainType", "TC_ES32CC");
+                string log;
+                Assert.True(run.Build(out log) == 0, log);
+                Assert.True(File.Exists(run.Output("SampleC.elf")), log);
             }
         }
 

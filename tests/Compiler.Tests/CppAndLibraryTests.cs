@@ -36,6 +36,20 @@ namespace Compiler.Tests
         }
 
         [Fact]
+        public void RiscVCppProjectCompilesEachSourceAndLinks()
+        {
+            using (HostRun run = new HostRun("SampleCpp", "SampleCpp.proj"))
+            {
+                run.UseHostCopy(s => s.Replace("\"Cortex-M3\"", "\"rv32imac\""));
+                File.WriteAllText(run.File("_startup.S"), CBuildTests.RiscVStartup);
+                string log;
+                Assert.True(run.Build(out log) == 0, log);
+                Assert.True(File.Exists(run.Output("main.o")), log);
+                Assert.True(File.Exists(run.Output("SampleCpp.elf")), log);
+            }
+        }
+
+        [Fact]
         public void CppProjectLinksAndRecompilesOnlySourcesNewerThanTheHex()
         {
             using (HostRun run = new HostRun("SampleCpp", "SampleCpp.proj"))
