@@ -71,6 +71,21 @@ namespace Compiler.Tests
         }
 
         [Fact]
+        public void RiscVGccSyntaxErrorFailsTheBuildWithFileAndLine()
+        {
+            using (HostRun run = new HostRun("SampleC", "SampleC.proj"))
+            {
+                run.UseHostCopy(s => s.Replace("\"Cortex-M3\"", "\"rv32imac\""));
+                run.SetProperty("ToolChainType", "TC_GCC");
+                File.WriteAllText(run.File("_startup.S"), RiscVStartup);
+                File.WriteAllText(run.File("main.c"), "int main(void)\n{\n    return missing_sym;\n}\n");
+                string log;
+                Assert.NotEqual(0, run.Build(out log));
+                Assert.Matches(@"main\.c\(3,12\): error", log);
+            }
+        }
+
+        [Fact]
         public void LlvmSyntaxErrorFailsTheBuildWithFileAndLine()
         {
             using (HostRun run = new HostRun("SampleC", "SampleC.proj"))
