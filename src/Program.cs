@@ -58,9 +58,6 @@ public class Program
             // count too.
             if (!string.IsNullOrEmpty(path) || !string.IsNullOrWhiteSpace(path))
             {
-                // The bound option is replaced by args[2], which holds the path only for "build -p
-                // <path>" with nothing before it.
-                path = args[2];
                 Loki.Compiler.Compile(path);
                 return;
             }

@@ -30,7 +30,7 @@ namespace Loki
 
         public override string ToString()
         {
-            return Variants.ToString() ?? "";
+            return string.Join("\n", Variants);
         }
     }
 }

@@ -21,10 +21,10 @@ namespace Loki
 
         public static void Compile(string sourceDir)
         {
-            // An empty directory is only reported; GetFullPath below still runs and throws on it.
             if (string.IsNullOrEmpty(sourceDir))
             {
                 Logger.Report(sourceDir, "You must have a .lokproj file in your project directory, try running loki new in your directory's terminal.");
+                return;
             }
 
             string fullSourceDir = Path.GetFullPath(sourceDir);

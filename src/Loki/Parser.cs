@@ -86,8 +86,11 @@ namespace Loki
                         variantInfo.Lines.Add(lineInfo);
                     }
 
-                    // Add throws if a block has two variants with the same number.
-                    classInfo.Variants.Add(variant.ID, variantInfo);
+                    // A second variant with the same number is reported and left out.
+                    if (!classInfo.Variants.TryAdd(variant.ID, variantInfo))
+                    {
+                        Logger.Report(fileName, "Block " + myClass.name + " has more than one variant " + variant.ID);
+                    }
                 }
 
                 // The name check runs after the variants are built, so an unnamed block's work is

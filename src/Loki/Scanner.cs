@@ -32,8 +32,8 @@ namespace Loki
             usingStatements = extractionResult.Item1;
             var filteredTokens = extractionResult.Item2;
 
-            // Only the first definition of each name starts a block, so later "#name:n" lines with
-            // the same name stay inside that block as further variants.
+            // Only the first definition of each name starts a block; later "#name:n" lines with
+            // the same name are added to that block as further variants.
             List<int> blockIndecies = GetUniqueDefinitionIndecies(filteredTokens);
             var blocks = SplitList(filteredTokens, blockIndecies);
 
@@ -59,10 +59,12 @@ namespace Loki
                         // int.Parse throws if the text after the last colon is not a whole number.
                         int number = int.Parse(definition.Literal.Substring(colonIndex + 1));
 
-                        Code.name = name;
+                        // A later variant of a block defined before this one goes back to that block.
+                        Class owner = classes.Find(c => c.name == name) ?? Code;
+                        owner.name = name;
 
                         Variant newVariant = new Variant(variant, number);
-                        Code.Variants.Add(newVariant);
+                        owner.Variants.Add(newVariant);
                     }
                 }
                 classes.Add(Code);

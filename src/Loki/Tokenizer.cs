@@ -13,7 +13,7 @@ namespace Loki
         /// <summary>
         /// The state variable to track the current tokenization state.
         /// </summary>
-        static State state = State.Scan;
+        State state = State.Scan;
         /// <summary>
         /// The file location of the script to be tokenized.
         /// </summary>
@@ -201,7 +201,7 @@ namespace Loki
                     currentToken.Append(currentChar);
 
                 }
-                else if (((currentChar == ')' | currentChar == ':') || numPattern.IsMatch(currentChar.ToString())) && inCurlyBrackets)
+                else if (((currentChar == ')' | currentChar == ':') || numPattern.IsMatch(currentChar.ToString())) && inCurlyBrackets && parenStack == 0)
                 {
                     currentToken.Append(currentChar);
                     inCurlyBrackets = false;
@@ -263,8 +263,8 @@ namespace Loki
 
 
         /// <summary>
-        /// The order of the checks matters: calls and comments are matched before the looser
-        /// variable, delay and pipe patterns.
+        /// The order of the checks matters: calls, comments, pipes and definitions are matched
+        /// before the looser variable and delay patterns.
         /// </summary>
         private Token.Type GetTokenType(string token)
         {
@@ -298,15 +298,7 @@ namespace Loki
                 else if (startBlockComment.IsMatch(token))
                 {
                     type = Token.Type.BlockComment;
-                    state = State.Comment;
-                }
-                else if (globalVariable.IsMatch(token))
-                {
-                    type = Token.Type.GlobalVariable;
-                }
-                else if (delayPattern.IsMatch(token))
-                {
-                    type = Token.Type.Delay;
+                    state = endBlockComment.IsMatch(token, token.IndexOf("/*") + 2) ? State.Scan : State.Comment;
                 }
                 else if (wholeWordPattern.IsMatch(token))
                 {
@@ -327,6 +319,14 @@ namespace Loki
                         type = Token.Type.FunctionDefinition;
                         Logger.Report(fileLocation, "For the time being, Functions are not suported, they are planned for future versions.\nFor now, use a reference call: [@<staticClassName>.<staticFunctionName>(<parameters>)]");
                     }
+                }
+                else if (globalVariable.IsMatch(token))
+                {
+                    type = Token.Type.GlobalVariable;
+                }
+                else if (delayPattern.IsMatch(token))
+                {
+                    type = Token.Type.Delay;
                 }
                 else
                 {

@@ -21,9 +21,8 @@ namespace Loki
 
         public void Initialize(Token token)
         {
-            // This removes every "using" in the text, not only the keyword, before the brackets
-            // and spaces are trimmed.
-            string statement = token.Literal.Replace("using", "").Trim(new char[] { '[', ']', ' ' });
+            // Only the "[using " keyword is removed, then the closing bracket and spaces are trimmed.
+            string statement = token.Literal.Replace("[using ", "").Trim(new char[] { '[', ']', ' ' });
 
             File = statement;
         }

@@ -58,7 +58,7 @@ namespace Loki
 
         public override string ToString()
         {
-            return Lines.ToString() ?? "";
+            return string.Join("; ", Lines.Select(line => string.Join(" ", line.Tokens.Select(token => token.Literal))));
         }
 
     }

@@ -79,6 +79,7 @@ namespace Loki.Tests
         {
             Directory.CreateDirectory(Path.Combine(dir, "empty"));
             Assert.Contains("You must have a .lokproj file", Run("build", "-p", Path.Combine(dir, "empty")));
+            Assert.Contains("You must have a .lokproj file", Run("build", "--path=" + Path.Combine(dir, "empty")));
         }
 
         [Fact]
@@ -134,8 +135,8 @@ namespace Loki.Tests
         [Fact]
         public void TokenizerKeepsCallsWholeAndDropsComments()
         {
-            List<Token> tokens = Tokenize("// skipped\nSay /* gone */ it, [@A.B(x, y)] $v;\n");
-            Assert.Equal(new[] { "Say", "it", ",", "[@A.B(x, y)]", "$v", ";" }, tokens.Select(t => t.Literal).ToArray());
+            List<Token> tokens = Tokenize("// skipped\nSay /* gone */ it, [@A.B(x, y)] $v;\nWait /*x*/ (2 s) now;\n");
+            Assert.Equal(new[] { "Say", "it", ",", "[@A.B(x, y)]", "$v", ";", "Wait", "(2 s)", "now", ";" }, tokens.Select(t => t.Literal).ToArray());
             Assert.Equal(Token.Type.Semicolon, tokens[5].type);
             Assert.Equal(2, tokens[0].LineNumber);
         }
@@ -173,13 +174,14 @@ namespace Loki.Tests
         public void VariantsSplitIntoLinesOnSemicolons()
         {
             Scanner scanner = new Scanner("t.loki");
-            scanner.Scan(Tokenize("#A:1\none;;two\n#A:2\nthree;\n#B:1\nx;\n"));
+            scanner.Scan(Tokenize("#A:1\none;;two\n#A:2\nthree;\n#B:1\nx;\n#A:3\nfour;\n"));
 
             Class a = scanner.classes[0];
             Assert.Equal("A", a.name);
-            Assert.Equal(new[] { 1, 2 }, a.Variants.Select(v => v.ID).ToArray());
+            Assert.Equal(new[] { 1, 2, 3 }, a.Variants.Select(v => v.ID).ToArray());
             Assert.Equal(new[] { 1, 0, 1 }, a.Variants[0].Lines.Select(l => l.GetTokensCount()).ToArray());
             Assert.Equal("B", scanner.classes[1].name);
+            Assert.Single(scanner.classes[1].Variants);
         }
 
         [Fact]
