@@ -269,14 +269,12 @@ namespace Compiler
                         return false;
                     }
                     Log.LogMessage(MessageImportance.High, "\r\n***************Complete****************");
-                    // Elapsed time since compilation began is turned into a DateTime to split
-                    // minutes and seconds; minutes wrap at 60, so a run of 65 minutes shows as 5
-                    // min.
-                    DateTime compilerEndtime = new DateTime(DateTime.Now.Ticks - Configuration.compiler_time.Ticks);
-                    Log.LogMessage(MessageImportance.High, "\r\nCompile time is : " + compilerEndtime.Minute + " min " + compilerEndtime.Second + " s");
+                    // Elapsed time since compilation began, in whole minutes and seconds.
+                    TimeSpan compilerEndtime = DateTime.Now - Configuration.compiler_time;
+                    Log.LogMessage(MessageImportance.High, "\r\nCompile time is : " + (int)compilerEndtime.TotalMinutes + " min " + compilerEndtime.Seconds + " s");
                     TimeSpan dTime = DateTime.Now - startTime;
                     LogFile.LogMessage(string.Format("hlink完成，耗时：{0}秒", dTime.TotalSeconds));
-                    LogFile.LogMessage(string.Format("总编译时间：{0}分{1}秒", compilerEndtime.Minute, compilerEndtime.Second));
+                    LogFile.LogMessage(string.Format("总编译时间：{0}分{1}秒", (int)compilerEndtime.TotalMinutes, compilerEndtime.Seconds));
 
                     // The idb result is ignored after linking, so a debug-information failure does
                     // not fail the task.
@@ -498,8 +496,8 @@ namespace Compiler
 
             if (Configuration.InputSwitch(hlinkMap, Configuration.SearchOptions("HlinkMap").defaultval))
             {
-                // A three-character map switch takes "+" to turn it on; the off branch also
-                // appends "+", so the switch is sent either way.
+                // A three-character map switch takes "+" to turn it on; the off branch sends the
+                // switch with "-".
                 if (Configuration.SearchOptions("HlinkMap").paraname.Length == 3)
                 {
                     strPara += "-" + Configuration.SearchOptions("HlinkMap").paraname + "+ ";
@@ -510,7 +508,7 @@ namespace Compiler
                 }
             }
             else
-                strPara += "-" + Configuration.SearchOptions("HlinkMap").paraname + "+ ";
+                strPara += "-" + Configuration.SearchOptions("HlinkMap").paraname + "- ";
 
 
             if (Configuration.lkr_files.Length > 0)

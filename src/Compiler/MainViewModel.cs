@@ -26,7 +26,7 @@ namespace Compiler
         public HRCCLanguageService language_service;
 
         private int flash_num = 2;
-        private int ram_num = 2;
+        private int ram_num = 4;
         private global::Configuration.DebugConfig debug_config = new global::Configuration.DebugConfig();
 
         public static SynchronizationContext UIContext

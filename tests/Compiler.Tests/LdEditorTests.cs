@@ -75,6 +75,7 @@ namespace Compiler.Tests
             vm.AddMemoryAllocationCommand.Execute(null);
             Assert.Equal("FLASH2", MainViewModel.FlashMemories[1].flashName);
             Assert.Equal(4, MainViewModel.RamMemories.Count);
+            Assert.Equal("RAM4", MainViewModel.RamMemories[3].ramName);
             Assert.Equal(4, MainViewModel.Sections.Count);
             var parsed = MainViewModel.MemoryAllocations[1].Contents["main.c"];
             Assert.Equal(new[] { "main", "step" }, parsed["函数"].OrderBy(n => n));
