@@ -56,8 +56,13 @@ namespace Loki
                     if (colonIndex > 0)
                     {
                         string name = definition.Literal.Substring(1, colonIndex - 1);
-                        // int.Parse throws if the text after the last colon is not a whole number.
-                        int number = int.Parse(definition.Literal.Substring(colonIndex + 1));
+                        // A definition whose text after the last colon is not a whole number is
+                        // reported and its variant dropped.
+                        if (!int.TryParse(definition.Literal.Substring(colonIndex + 1), out int number))
+                        {
+                            Logger.Report(definition.LineNumber, definition.TokenNumber, file, "Block definition must end in a whole number, e.g. #Intro:1");
+                            continue;
+                        }
 
                         // A later variant of a block defined before this one goes back to that block.
                         Class owner = classes.Find(c => c.name == name) ?? Code;

@@ -185,6 +185,15 @@ namespace Loki.Tests
         }
 
         [Fact]
+        public void DefinitionWithoutWholeNumberIsReported()
+        {
+            Run("new", "Demo");
+            File.WriteAllText(Path.Combine(dir, "Story.loki"), "#A: 1\nText;\n#A:2\nMore;\n");
+            Assert.Contains("Story.loki (line 1, token 1): Block definition must end in a whole number", Run("build"));
+            Assert.Equal(new[] { "2" }, ((JObject)Build()["Story"]!["classes"]!["A"]!["variants"]!).Properties().Select(p => p.Name));
+        }
+
+        [Fact]
         public void UnnamedBlockIsReportedAndLeftOut()
         {
             Scanner scanner = new Scanner("t.loki");
