@@ -7,7 +7,7 @@ using Xunit;
 namespace Compiler.Tests
 {
     /// <summary>
-    /// Jobs C1 to C5 and C2: the sample C project built by the host through Compiler.targets.
+    /// The sample C project built by the host through Compiler.targets.
     /// </summary>
     public class CBuildTests
     {

@@ -8,7 +8,7 @@ using Xunit;
 namespace Compiler.Tests
 {
     /// <summary>
-    /// Jobs C6 to C9: C++ projects and static libraries built by the host through Compiler.targets.
+    /// C++ projects and static libraries built by the host through Compiler.targets.
     /// </summary>
     public class CppAndLibraryTests
     {

@@ -5,7 +5,7 @@ using Xunit;
 namespace Compiler.Tests
 {
     /// <summary>
-    /// Job C10: HR 8-bit projects linked by HLINK with the linker, disassembler and idb stand-ins.
+    /// HR 8-bit projects linked by HLINK with the linker, disassembler and idb stand-ins.
     /// </summary>
     public class HlinkTests
     {

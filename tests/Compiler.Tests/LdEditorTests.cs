@@ -13,7 +13,7 @@ using Xunit;
 namespace Compiler.Tests
 {
     /// <summary>
-    /// Job C11: the LD editor's view model, driven as its view would, and the link step using its layout.
+    /// The LD editor's view model, driven as its view would, and the link step using its layout.
     /// The view model reads the IDE's settings under Application.StartupPath, so each case runs in a process
     /// started from a copy of the build host's folder (tests/InHost).
     /// </summary>
