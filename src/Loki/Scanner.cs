@@ -39,7 +39,7 @@ namespace Loki
 
             foreach (var block in blocks)
             {
-                Class Code = new Class();
+                Class newClass = new Class();
 
                 List<int> variantIndecies = GetVariationIndecies(block);
                 var variants = SplitList(block, variantIndecies);
@@ -65,14 +65,14 @@ namespace Loki
                         }
 
                         // A later variant of a block defined before this one goes back to that block.
-                        Class owner = classes.Find(c => c.name == name) ?? Code;
+                        Class owner = classes.Find(c => c.name == name) ?? newClass;
                         owner.name = name;
 
                         Variant newVariant = new Variant(variant, number);
                         owner.Variants.Add(newVariant);
                     }
                 }
-                classes.Add(Code);
+                classes.Add(newClass);
             }
         }
 
@@ -147,20 +147,20 @@ namespace Loki
 
             for (int e = 0; e < tokens.Count; e++)
             {
-                string eString = tokens[e].Literal;
+                string literal = tokens[e].Literal;
                 // Tokens that do not start with '#' get index 1, so the Substring below gives an
                 // empty name; only Class and FunctionDefinition types are used anyway.
-                int colonIndex = eString.StartsWith('#') ? eString.LastIndexOf(':') : 1;
+                int colonIndex = literal.StartsWith('#') ? literal.LastIndexOf(':') : 1;
                 if (colonIndex > 0)
                 {
-                    string attrName = eString.Substring(1, colonIndex - 1);
+                    string name = literal.Substring(1, colonIndex - 1);
                     if (tokens[e].type == Token.Type.Class || tokens[e].type == Token.Type.FunctionDefinition)
                     {
-                        if (!uniqueDefinitions.Contains(attrName))
+                        if (!uniqueDefinitions.Contains(name))
                         {
                             indecies.Add(e);
                             hasDefinition = true;
-                            uniqueDefinitions.Add(attrName);
+                            uniqueDefinitions.Add(name);
                         }
                     }
                 }
@@ -192,9 +192,7 @@ namespace Loki
 
                 sublist.Add(originalList[startIndex]); // Include the element at startIndex
 
-                // The bound works out to endIndex, so items before the first index are never
-                // included.
-                for (int j = startIndex + 1; j < startIndex + (endIndex - startIndex); j++)
+                for (int j = startIndex + 1; j < endIndex; j++)
                 {
                     sublist.Add(originalList[j]);
                 }

@@ -129,40 +129,37 @@ namespace Loki
             bool inSquareBrackets = false;
             bool inWholeWordBrackets = false;
             bool inPipeBrackets = false;
-            bool inCurlyBrackets = false;
+            bool inRoundBrackets = false;
             int parenStack = 0;
             StringBuilder currentToken = new StringBuilder();
 
 
-            string w = text;
-
-            for (int i = 0; i < w.Length; i++)
+            for (int i = 0; i < text.Length; i++)
             {
-                char currentChar = w[i];
+                char currentChar = text[i];
 
-                // The flag named inCurlyBrackets is used for round brackets and for the '#'
-                // definition state.
-                if (currentChar == '(' && !inCurlyBrackets && !inSquareBrackets)
+                // inRoundBrackets is also set while a '#' definition is being read.
+                if (currentChar == '(' && !inRoundBrackets && !inSquareBrackets)
                 {
-                    inCurlyBrackets = true;
+                    inRoundBrackets = true;
                     currentToken.Append(currentChar);
                     parenStack++;
                 }
-                else if (currentChar == '(' & inCurlyBrackets)
+                else if (currentChar == '(' & inRoundBrackets)
                 {
                     currentToken.Append(currentChar);
                     parenStack++;
                 }
-                else if (currentChar == ')' & inCurlyBrackets)
+                else if (currentChar == ')' & inRoundBrackets)
                 {
                     parenStack--;
                     currentToken.Append(currentChar);
                     if (parenStack == 0)
                     {
-                        inCurlyBrackets = false;
+                        inRoundBrackets = false;
                     }
                 }
-                else if (currentChar == ',' & inCurlyBrackets && parenStack > 1)
+                else if (currentChar == ',' & inRoundBrackets && parenStack > 1)
                 {
                     currentToken.Append(currentChar);
                 }
@@ -189,7 +186,7 @@ namespace Loki
                     inWholeWordBrackets = false;
                     currentToken.Append(currentChar);
                 }
-                else if (currentChar == '#' && !inSquareBrackets && !inWholeWordBrackets && !inCurlyBrackets)
+                else if (currentChar == '#' && !inSquareBrackets && !inWholeWordBrackets && !inRoundBrackets)
                 {
                     if (!string.IsNullOrEmpty(currentToken.ToString()))
                     {
@@ -197,16 +194,16 @@ namespace Loki
                         currentToken.Clear();
 
                     }
-                    inCurlyBrackets = true;
+                    inRoundBrackets = true;
                     currentToken.Append(currentChar);
 
                 }
-                else if (((currentChar == ')' | currentChar == ':') || numPattern.IsMatch(currentChar.ToString())) && inCurlyBrackets && parenStack == 0)
+                else if (((currentChar == ')' | currentChar == ':') || numPattern.IsMatch(currentChar.ToString())) && inRoundBrackets && parenStack == 0)
                 {
                     currentToken.Append(currentChar);
-                    inCurlyBrackets = false;
+                    inRoundBrackets = false;
                 }
-                else if (currentChar == ';' && !inSquareBrackets && !inWholeWordBrackets && !inCurlyBrackets)
+                else if (currentChar == ';' && !inSquareBrackets && !inWholeWordBrackets && !inRoundBrackets)
                 {
                     if (!string.IsNullOrEmpty(currentToken.ToString()))
                     {
@@ -217,7 +214,7 @@ namespace Loki
                     // on them.
                     tokens.Add(";");
                 }
-                else if (punctuationPattern.IsMatch(currentChar.ToString()) && !inSquareBrackets && !inWholeWordBrackets && !inCurlyBrackets && parenStack == 0)
+                else if (punctuationPattern.IsMatch(currentChar.ToString()) && !inSquareBrackets && !inWholeWordBrackets && !inRoundBrackets && parenStack == 0)
                 {
                     if (!string.IsNullOrEmpty(currentToken.ToString()))
                     {
@@ -226,7 +223,7 @@ namespace Loki
                     }
                     tokens.Add(currentChar.ToString());
                 }
-                else if (delayPattern.IsMatch(currentChar.ToString()) && !inSquareBrackets && !inWholeWordBrackets && !inCurlyBrackets && parenStack == 0)
+                else if (delayPattern.IsMatch(currentChar.ToString()) && !inSquareBrackets && !inWholeWordBrackets && !inRoundBrackets && parenStack == 0)
                 {
                     if (!string.IsNullOrEmpty(currentToken.ToString()))
                     {
@@ -236,7 +233,7 @@ namespace Loki
                     // Each underscore becomes its own Delay token, e.g. "__" gives two tokens.
                     tokens.Add(currentChar.ToString());
                 }
-                else if (char.IsWhiteSpace(currentChar) && !inSquareBrackets && !inWholeWordBrackets && !inCurlyBrackets && parenStack == 0)
+                else if (char.IsWhiteSpace(currentChar) && !inSquareBrackets && !inWholeWordBrackets && !inRoundBrackets && parenStack == 0)
                 {
                     if (!string.IsNullOrEmpty(currentToken.ToString()))
                     {

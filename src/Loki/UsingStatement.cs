@@ -22,9 +22,7 @@ namespace Loki
         public void Initialize(Token token)
         {
             // Only the "[using " keyword is removed, then the closing bracket and spaces are trimmed.
-            string statement = token.Literal.Replace("[using ", "").Trim(new char[] { '[', ']', ' ' });
-
-            File = statement;
+            File = token.Literal.Replace("[using ", "").Trim(new char[] { '[', ']', ' ' });
         }
     }
 }
