@@ -9,7 +9,7 @@ public class Handlers : INeedEngine {
     private Microsoft.JScript.Vsa.VsaEngine engine;
 
   public static void onChange(Object source, FileSystemEventArgs e) {
-    Console.Write(e.Name + " " + Microsoft.JScript.Convert.ToString((object)e.ChangeType , false) + " \n");
+    Console.Write(e.Name + " " + Microsoft.JScript.Convert.ToString(e.ChangeType , false) + " \n");
     Process process = new Process();
     try {
     process.StartInfo.UseShellExecute = false;
@@ -19,7 +19,7 @@ public class Handlers : INeedEngine {
     process.StartInfo.FileName = "jsc.exe";
     // The watcher's own b.passthroughArgs turns b.args into the compiler command line, evaluated
     // through a fresh engine.
-    process.StartInfo.Arguments = Microsoft.JScript.Convert.ToString(LateBinding.CallValue(((Microsoft.JScript.IActivationObject)(object)Microsoft.JScript.Vsa.VsaEngine.CreateEngine().ScriptObjectStackTop()).GetDefaultThisObject(),
+    process.StartInfo.Arguments = Microsoft.JScript.Convert.ToString(LateBinding.CallValue(((Microsoft.JScript.IActivationObject)Microsoft.JScript.Vsa.VsaEngine.CreateEngine().ScriptObjectStackTop()).GetDefaultThisObject(),
 b.passthroughArgs, new object[]{b.args}, false, false, Microsoft.JScript.Vsa.VsaEngine.CreateEngine()), true);
     process.StartInfo.RedirectStandardOutput = true;
     process.Start();
@@ -35,11 +35,11 @@ b.passthroughArgs, new object[]{b.args}, false, false, Microsoft.JScript.Vsa.Vsa
     }
 
   public static void onRename(Object source, RenamedEventArgs e) {
-    Console.Write(e.OldName + " " + Microsoft.JScript.Convert.ToString((object)e.ChangeType , false) + " To " + e.Name + " \n");
+    Console.Write(e.OldName + " " + Microsoft.JScript.Convert.ToString(e.ChangeType , false) + " To " + e.Name + " \n");
 }
 
   public static void onError(Object source, ErrorEventArgs e) {
-    Console.Write(Microsoft.JScript.Convert.ToString((object)e, true) + " \n");
+    Console.Write(Microsoft.JScript.Convert.ToString(e, true) + " \n");
 }
 
 private void init() {}
@@ -48,7 +48,7 @@ init();
 }
 Microsoft.JScript.Vsa.VsaEngine Microsoft.JScript.INeedEngine.GetEngine() {
 // The engine is not serialized, so a deserialized instance rebuilds one on first request.
-if ((object)engine == null) {engine = Microsoft.JScript.Vsa.VsaEngine.CreateEngine();}
+if (engine == null) {engine = Microsoft.JScript.Vsa.VsaEngine.CreateEngine();}
 return engine;
 }
 void Microsoft.JScript.INeedEngine.SetEngine(Microsoft.JScript.Vsa.VsaEngine value) {

@@ -24,18 +24,12 @@ public class Helpers : INeedEngine {
     write.Call(new object[] { "Press any key to exit . . ." }, false, false, Microsoft.JScript.Vsa.VsaEngine.CreateEngine());
 
     object[] keyArgs = new object[1];
-    object[] target = keyArgs;
-    int index = 0;
 
-    // keyValue and keyHolder are the same binding, so setting keyHolder.obj decides what keyValue
-    // reads.
-    LateBinding keyValue = key;
-    LateBinding keyHolder = key;
     readKey.obj = Microsoft.JScript.Convert.ToObject(Console, Microsoft.JScript.Vsa.VsaEngine.CreateEngine());
     // ReadKey blocks until a key is pressed; its result becomes the target that the Key binding
     // reads.
-    keyHolder.obj = Microsoft.JScript.Convert.ToObject(readKey.Call(new object[0], false, false, Microsoft.JScript.Vsa.VsaEngine.CreateEngine()), Microsoft.JScript.Vsa.VsaEngine.CreateEngine());
-    target[index] = keyValue.GetNonMissingValue();
+    key.obj = Microsoft.JScript.Convert.ToObject(readKey.Call(new object[0], false, false, Microsoft.JScript.Vsa.VsaEngine.CreateEngine()), Microsoft.JScript.Vsa.VsaEngine.CreateEngine());
+    keyArgs[0] = key.GetNonMissingValue();
 
     Echo(keyArgs);
   }
@@ -47,7 +41,7 @@ public class Helpers : INeedEngine {
   Microsoft.JScript.Vsa.VsaEngine Microsoft.JScript.INeedEngine.GetEngine() {
     // The engine is not serialized, so it is created lazily here after deserialization or first
     // use.
-    if ((object)engine == null) {engine = Microsoft.JScript.Vsa.VsaEngine.CreateEngine();}
+    if (engine == null) {engine = Microsoft.JScript.Vsa.VsaEngine.CreateEngine();}
     return engine;
   }
   void Microsoft.JScript.INeedEngine.SetEngine(Microsoft.JScript.Vsa.VsaEngine value) {
