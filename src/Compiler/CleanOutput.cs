@@ -31,11 +31,11 @@ namespace Compiler
                 // directory test here repeats the check above.
                 if (Configuration.source_items != null && Directory.Exists(Configuration.OutputPath))
                 {
-                    // Outputs per source name: toDelete for C sources, toCDelete for assembly
-                    // sources, and totDelete for the outputs named after the project.
-                    string[] toDelete = { ".I", ".bk", ".bks", ".IASM", ".asm", ".cdbg", ".cg", ".coff", ".err", ".func", ".map", ".obj", ".symt", ".IR", ".o", ".ld" };
-                    string[] toCDelete = { ".dbg", ".err", ".IASM", ".map", ".cof", ".obj", ".o", ".bk", ".acoff" };
-                    string[] totDelete = { ".asm.rela", ".ccof", ".dsym", ".err", ".hex", ".line", ".lst", ".map", ".rela", ".cof", ".elf", ".hex.rel", ".hex.hcf", ".hex.addrel", ".hrlib", ".alist", ".idb", ".idb_d", ".bki", ".call", ".a" };
+                    // Outputs per source name: cOutputs for C sources, asmOutputs for assembly
+                    // sources, and projectOutputs for the outputs named after the project.
+                    string[] cOutputs = { ".I", ".bk", ".bks", ".IASM", ".asm", ".cdbg", ".cg", ".coff", ".err", ".func", ".map", ".obj", ".symt", ".IR", ".o", ".ld" };
+                    string[] asmOutputs = { ".dbg", ".err", ".IASM", ".map", ".cof", ".obj", ".o", ".bk", ".acoff" };
+                    string[] projectOutputs = { ".asm.rela", ".ccof", ".dsym", ".err", ".hex", ".line", ".lst", ".map", ".rela", ".cof", ".elf", ".hex.rel", ".hex.hcf", ".hex.addrel", ".hrlib", ".alist", ".idb", ".idb_d", ".bki", ".call", ".a" };
 
 
                     foreach (var itemfile in Configuration.source_items)
@@ -46,7 +46,7 @@ namespace Compiler
                             // Only the file name without extension is used, so sources with the
                             // same name in different folders map to the same output.
                             string file = Path.GetFileNameWithoutExtension(itemfile);
-                            foreach (string ext in toDelete)
+                            foreach (string ext in cOutputs)
                             {
                                 if (File.Exists(Configuration.OutputPath + "\\" + file + ext))
                                     File.Delete(Configuration.OutputPath + "\\" + file + ext);
@@ -56,7 +56,7 @@ namespace Compiler
                         else if (Path.GetExtension(itemfile).ToLower().Equals(".asm") || Path.GetExtension(itemfile).ToLower().Equals(".s"))
                         {
                             string file = Path.GetFileNameWithoutExtension(itemfile);
-                            foreach (string ext in toCDelete)
+                            foreach (string ext in asmOutputs)
                             {
                                 if (File.Exists(Configuration.OutputPath + "\\" + file + ext))
                                     File.Delete(Configuration.OutputPath + "\\" + file + ext);
@@ -75,7 +75,7 @@ namespace Compiler
                                 Directory.Delete(hrlib, true);
                         }
                         //delete target file
-                        foreach (string ext in totDelete)
+                        foreach (string ext in projectOutputs)
                         {
                             if (File.Exists(Configuration.OutputPath + "\\" + Configuration.ProjectName + ext))
                                 File.Delete(Configuration.OutputPath + "\\" + Configuration.ProjectName + ext);

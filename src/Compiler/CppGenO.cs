@@ -16,10 +16,10 @@ namespace Compiler
     public class CppGenO :  Task
     {
 
-        string onumap;
-        string onulist;
-        string onusize;
-        string Gccdefine;
+        string outputmap;
+        string outputlist;
+        string outputsize;
+        string gccdefine;
         string useuserldfile;
         string nodefaultlib;
         string nostdlib;
@@ -42,10 +42,10 @@ namespace Compiler
         /// MSBuild fails the task before Execute runs if OutputMap is not supplied.
         /// </summary>
         [Required]
-        public string OutputMap { get => onumap; set => onumap = value; }
-        public string OutputList { get => onulist; set => onulist = value; }
-        public string OutputSize { get => onusize; set => onusize = value; }
-        public string GccCPPDefine { get => Gccdefine; set => Gccdefine = value; }
+        public string OutputMap { get => outputmap; set => outputmap = value; }
+        public string OutputList { get => outputlist; set => outputlist = value; }
+        public string OutputSize { get => outputsize; set => outputsize = value; }
+        public string GccCPPDefine { get => gccdefine; set => gccdefine = value; }
         public string UseUserLDFile { get => useuserldfile; set => useuserldfile = value; }
         public string NoDefaultLibs { get => nodefaultlib; set => nodefaultlib = value; }
         public string NoStdLib { get => nostdlib; set => nostdlib = value; }
@@ -210,11 +210,11 @@ namespace Compiler
             Para += "-gdwarf-3 -mfloat-abi=soft -fno-rtti -fno-exceptions -ffunction-sections  -fdata-sections ";
 
 
-            if (Configuration.processor == "Cortex-M0")
+            if (Configuration.processor == Configuration.CortexM0)
             {
                 Para += " -mcpu=cortex-m0 ";
             }
-            else if (Configuration.processor == "Cortex-M7")
+            else if (Configuration.processor == Configuration.CortexM7)
             {
                 Para += " -mcpu=cortex-m7 ";
             }
@@ -330,11 +330,11 @@ namespace Compiler
 
             string Para = " -c ";
             Para += "-gdwarf-3 -mthumb ";
-            if (Configuration.processor == "Cortex-M0")
+            if (Configuration.processor == Configuration.CortexM0)
             {
                 Para += " -mcpu=cortex-m0 ";
             }
-            else if (Configuration.processor == "Cortex-M7")
+            else if (Configuration.processor == Configuration.CortexM7)
             {
                 Para += " -mcpu=cortex-m7 ";
             }
@@ -573,7 +573,7 @@ namespace Compiler
                         else if (gccerrh2match.Success)
                         {
 
-                            string message = gccerrh2match.Result("${message}"); ;
+                            string message = gccerrh2match.Result("${message}");
                             Regex pathRegex = new Regex(@"^(?<fpath>([a-zA-Z]:\\)([\s\.\-\w]+\\)*)(?<fname>[\w]+.[\w]+)", RegexOptions.Compiled);
                             string srcFile = pathRegex.Match(line).Value;
                             ei = new ErrorInfo("Error", srcFile, 1, 0, message, "");

@@ -155,7 +155,7 @@ namespace Compiler
                                 if (Configuration.WarningCount < 50)
                                 {
                                     Configuration.WarningCount++;
-                                    Log.LogWarning(string.Empty, string.Empty, string.Empty, errifo.FileName, errifo.Line, errifo.Column, errifo.Line, errifo.Column, errifo.Information); ;
+                                    Log.LogWarning(string.Empty, string.Empty, string.Empty, errifo.FileName, errifo.Line, errifo.Column, errifo.Line, errifo.Column, errifo.Information);
                                 }
                             }
                             else
