@@ -68,16 +68,16 @@ namespace Compiler
         {
             get
             {
-                var ob = new ObservableCollection<string>();
+                var names = new ObservableCollection<string>();
                 foreach (var item in FlashMemories)
                 {
-                    ob.Add(item.flashName);
+                    names.Add(item.flashName);
                 }
                 foreach (var item in RamMemories)
                 {
-                    ob.Add(item.ramName);
+                    names.Add(item.ramName);
                 }
-                return ob;
+                return names;
             }
         }
 
@@ -190,7 +190,7 @@ namespace Compiler
                         }
                     }
 
-                    string FilePath = Configuration.OutputPath + Path.ChangeExtension(Path.GetFileName(filePath), ".o");
+                    string objPath = Configuration.OutputPath + Path.ChangeExtension(Path.GetFileName(filePath), ".o");
 
                     // 第一步：编译生成.o文件
                     var gccpath = global::Configuration.CompileOption.gcc_ld;
@@ -199,7 +199,7 @@ namespace Compiler
                         // 可执行文件路径
                         FileName = gccpath,
                         // 可执行文件需要参数
-                        Arguments = $"-c \"{filePath}\" -o \"{FilePath}\" ",
+                        Arguments = $"-c \"{filePath}\" -o \"{objPath}\" ",
                         // 重定向标准输出
                         RedirectStandardOutput = true,
                         // 不使用操作系统外壳程序启动
@@ -218,7 +218,7 @@ namespace Compiler
                     var dumpStartInfo = new ProcessStartInfo
                     {
                         FileName = global::Configuration.CompileOption.obj_ld,
-                        Arguments = $"-t \"{FilePath}\" ",
+                        Arguments = $"-t \"{objPath}\" ",
                         RedirectStandardOutput = true,
                         UseShellExecute = false,
                         CreateNoWindow = true
@@ -429,7 +429,7 @@ namespace Compiler
                         }
 
                         int count = 0;
-                        if (ParserBase.GetVarCount(filePath, (int)(fileRow + 1), fileColumn + 1, ref count, 1) == 0)
+                        if (ParserBase.GetVarCount(filePath, fileRow + 1, fileColumn + 1, ref count, 1) == 0)
                         {
                             ParserBase.SymInfo[] vars = new ParserBase.SymInfo[count];
 
