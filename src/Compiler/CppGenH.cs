@@ -45,7 +45,7 @@ namespace Compiler
                 #region 准备LdFile
                 //ld文件的构造
                 string filepath;
-                string filepath2 = "";
+                string generatedLd = "";
                 // The same LD-file selection runs again inside GetParameters and
                 // GetRV32Parameters. Because of that, a missing user LD file logs its warning
                 // twice per build, and Configuration.ldFileName ends up with the value from the
@@ -68,12 +68,12 @@ namespace Compiler
                     else
                     {
 
-                        filepath2 = GenerateDefaultLd();
+                        generatedLd = GenerateDefaultLd();
                         Configuration.WarningCount++;
                         Log.LogWarning(string.Empty, string.Empty, string.Empty, Configuration.targetFile, 1, 1, 0, 0,
                         LDFilePath + " " + Message.DONOTEXIST + ", " + Message.GENERATEDEFAULTLD);
-                        Log.LogMessage(MessageImportance.High, "\r\n" + Message.DEFUALTGENERATED + filepath2);
-                        Configuration.ldFileName = filepath2;
+                        Log.LogMessage(MessageImportance.High, "\r\n" + Message.DEFUALTGENERATED + generatedLd);
+                        Configuration.ldFileName = generatedLd;
                     }
 
                 }
@@ -82,14 +82,14 @@ namespace Compiler
                     var defaultldpath = System.IO.Path.Combine(Configuration.OutputPath, "Default.ld");
                     if (System.IO.File.Exists(defaultldpath))
                     {
-                        filepath2 = defaultldpath;
+                        generatedLd = defaultldpath;
                     }
                     else
                     {
-                        filepath2 = GenerateDefaultLd();
+                        generatedLd = GenerateDefaultLd();
                     }
-                    Log.LogMessage(MessageImportance.High, "\r\n" + Message.DEFUALTGENERATED + filepath2);
-                    Configuration.ldFileName = filepath2;
+                    Log.LogMessage(MessageImportance.High, "\r\n" + Message.DEFUALTGENERATED + generatedLd);
+                    Configuration.ldFileName = generatedLd;
                 }
                 LogFile.LogMessage("LD文件完成");
                 #endregion
@@ -228,7 +228,7 @@ namespace Compiler
 
             //处理ld文件
             string filepath;
-            string filepath2 = "";
+            string generatedLd = "";
             string parameterstring = "";
 
             if (Configuration.InputSwitch(UseUserLDFile, Configuration.SearchOptions("UseUserLDFile").defaultval))
@@ -246,12 +246,12 @@ namespace Compiler
                 else
                 {
 
-                    filepath2 = GenerateDefaultLd();
+                    generatedLd = GenerateDefaultLd();
                     Configuration.WarningCount++;
                     Log.LogWarning(string.Empty, string.Empty, string.Empty, Configuration.targetFile, 1, 1, 0, 0,
                     LDFilePath + " " + Message.DONOTEXIST + ", " + Message.GENERATEDEFAULTLD);
-                    Log.LogMessage(MessageImportance.High, "\r\n" + Message.DEFUALTGENERATED + filepath2);
-                    Configuration.ldFileName = filepath2;
+                    Log.LogMessage(MessageImportance.High, "\r\n" + Message.DEFUALTGENERATED + generatedLd);
+                    Configuration.ldFileName = generatedLd;
                 }
 
 
@@ -261,20 +261,20 @@ namespace Compiler
                 var defaultldpath = System.IO.Path.Combine(Configuration.OutputPath, "Default.ld");
                 if (System.IO.File.Exists(defaultldpath))
                 {
-                    filepath2 = defaultldpath;
+                    generatedLd = defaultldpath;
                 }
                 else
                 {
-                    filepath2 = GenerateDefaultLd();
+                    generatedLd = GenerateDefaultLd();
                 }
-                Log.LogMessage(MessageImportance.High, "\r\n" + Message.DEFUALTGENERATED + filepath2);
-                Configuration.ldFileName = filepath2;
+                Log.LogMessage(MessageImportance.High, "\r\n" + Message.DEFUALTGENERATED + generatedLd);
+                Configuration.ldFileName = generatedLd;
 
             }
             LogFile.LogMessage("LD文件完成");
 
 
-            if (Configuration.processor == "Cortex-M0")
+            if (Configuration.processor == Configuration.CortexM0)
             {
                 parameterstring += " -mcpu=cortex-m0 ";
             }
@@ -289,11 +289,8 @@ namespace Compiler
             #region MagicoKit库
 
 
-            string foreIsMagicoKit = Configuration.IsMagicoKit;
-
-
-            List<string> smkamelist = new List<string>();
-            if (foreIsMagicoKit == "True")
+            List<string> magicoKitLibraries = new List<string>();
+            if (Configuration.IsMagicoKit == "True")
             {
 
                 parameterstring += "-save-temps -dumpbase save/ -fpermissive -fexceptions -fpack-struct=4 ";
@@ -356,10 +353,9 @@ namespace Compiler
             {
                 foreach (string str in UserLibrary.Split(','))
                 {
-                    string rsstr = str;
-                    if (rsstr != " " && rsstr != "")
+                    if (str != " " && str != "")
                     {
-                        parameterstring += "-" + Configuration.SearchOptions("GCCLibrary").paraname + " " + rsstr.Trim() + " ";
+                        parameterstring += "-" + Configuration.SearchOptions("GCCLibrary").paraname + " " + str.Trim() + " ";
                     }
                 }
             }
@@ -432,12 +428,11 @@ namespace Compiler
 
             if (Configuration.LibDependences != "")
             {
-                foreach (string prot in Configuration.LibDependences.Split(','))
+                foreach (string dependence in Configuration.LibDependences.Split(','))
                 {
-                    string pt = prot;
-                    if (pt.Trim() != "")
+                    if (dependence.Trim() != "")
                     {
-                        crtso += "\"" + pt + "\" ";
+                        crtso += "\"" + dependence + "\" ";
                     }
                 }
             }
@@ -458,11 +453,11 @@ namespace Compiler
                 parameterstring += " -l" + libfilename + " ";
             }
 
-            if (foreIsMagicoKit == "True")
+            if (Configuration.IsMagicoKit == "True")
             {
                 parameterstring += " -lBattleArea -lPicturePuzzle -lES_MagicoKit_Go -lbasic_type_v7m ";
-                // smkamelist is never filled, so this loop adds nothing.
-                foreach (string rsstr in smkamelist)
+                // magicoKitLibraries is never filled, so this loop adds nothing.
+                foreach (string rsstr in magicoKitLibraries)
                 {
                     parameterstring += " " + rsstr + " ";
                 }
@@ -482,7 +477,7 @@ namespace Compiler
 
             //处理ld文件
             string filepath;
-            string filepath2 = "";
+            string generatedLd = "";
             string parameterstring = "";
 
             var abi = Util.GetRV32mabi(Configuration.processor);
@@ -504,12 +499,12 @@ namespace Compiler
                 else
                 {
 
-                    filepath2 = GenerateDefaultLd();
+                    generatedLd = GenerateDefaultLd();
                     Configuration.WarningCount++;
                     Log.LogWarning(string.Empty, string.Empty, string.Empty, Configuration.targetFile, 1, 1, 0, 0,
                     LDFilePath + " " + Message.DONOTEXIST + ", " + Message.GENERATEDEFAULTLD);
-                    Log.LogMessage(MessageImportance.High, "\r\n" + Message.DEFUALTGENERATED + filepath2);
-                    Configuration.ldFileName = filepath2;
+                    Log.LogMessage(MessageImportance.High, "\r\n" + Message.DEFUALTGENERATED + generatedLd);
+                    Configuration.ldFileName = generatedLd;
                 }
 
 
@@ -519,14 +514,14 @@ namespace Compiler
                 var defaultldpath = System.IO.Path.Combine(Configuration.OutputPath, "Default.ld");
                 if (System.IO.File.Exists(defaultldpath))
                 {
-                    filepath2 = defaultldpath;
+                    generatedLd = defaultldpath;
                 }
                 else
                 {
-                    filepath2 = GenerateDefaultLd();
+                    generatedLd = GenerateDefaultLd();
                 }
-                Log.LogMessage(MessageImportance.High, "\r\n" + Message.DEFUALTGENERATED + filepath2);
-                Configuration.ldFileName = filepath2;
+                Log.LogMessage(MessageImportance.High, "\r\n" + Message.DEFUALTGENERATED + generatedLd);
+                Configuration.ldFileName = generatedLd;
 
             }
             LogFile.LogMessage("LD文件完成");
@@ -584,10 +579,9 @@ namespace Compiler
             {
                 foreach (string str in UserLibrary.Split(','))
                 {
-                    string rsstr = str;
-                    if (rsstr != " " && rsstr != "")
+                    if (str != " " && str != "")
                     {
-                        parameterstring += "-" + Configuration.SearchOptions("GCCLibrary").paraname + " " + rsstr.Trim() + " ";
+                        parameterstring += "-" + Configuration.SearchOptions("GCCLibrary").paraname + " " + str.Trim() + " ";
                     }
                 }
             }
@@ -989,11 +983,11 @@ namespace Compiler
             }
             text = text.Replace("$$$RAM$$$", replacestr_ram);
 
-            string tolds = Configuration.OutputPath + "\\Default.ld";
+            string ldPath = Configuration.OutputPath + "\\Default.ld";
             // The file is overwritten on every call. Execute and the parameter builders only reuse
             // an existing Default.ld when the user LD file is switched off.
-            System.IO.File.WriteAllText(tolds, text);
-            return tolds;
+            System.IO.File.WriteAllText(ldPath, text);
+            return ldPath;
         }
         /// <summary>
         /// Groups that are not matched leave "${line}" and "${column}" empty, so int.Parse throws,

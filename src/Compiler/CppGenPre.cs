@@ -344,8 +344,7 @@ namespace Compiler
             {
                 foreach (string dir in Configuration.llvm_sys_include)
                 {
-                    string sys_include = dir;
-                    parameters += " -" + Configuration.SearchOptions("GCCCInclude").paraname + "\"" + sys_include.Trim() + "\"";
+                    parameters += " -" + Configuration.SearchOptions("GCCCInclude").paraname + "\"" + dir.Trim() + "\"";
                 }
             }
             #endregion
@@ -357,8 +356,7 @@ namespace Compiler
             {
                 foreach (string dir in Configuration.llvm_sys_include)
                 {
-                    string sysc_include = dir;
-                    parameters += " -isystem" + "\"" + sysc_include + "\" ";
+                    parameters += " -isystem" + "\"" + dir + "\" ";
                 }
             }
             #endregion
@@ -441,8 +439,7 @@ namespace Compiler
             {
                 foreach (string dir in Configuration.llvm_sys_include)
                 {
-                    string sys_include = dir;
-                    parameters += " -" + Configuration.SearchOptions("GCCCInclude").paraname + "\"" + sys_include.Trim() + "\"";
+                    parameters += " -" + Configuration.SearchOptions("GCCCInclude").paraname + "\"" + dir.Trim() + "\"";
                 }
             }
             #endregion
@@ -454,8 +451,7 @@ namespace Compiler
             {
                 foreach (string dir in Configuration.llvm_sys_include)
                 {
-                    string sysc_include = dir;
-                    parameters += " -isystem" + "\"" + sysc_include + "\" ";
+                    parameters += " -isystem" + "\"" + dir + "\" ";
                 }
             }
             #endregion

@@ -83,28 +83,28 @@ namespace Compiler
                     // moved back, so the previous script stays on disk either way.
                     if (System.IO.File.Exists(ldFile))
                     {//判断ld文件会不会重新生成
-                        string ldFile1;
-                        string ldFilec;
-                        ldFile1 = ldFile + "bak";
+                        string ldBackup;
+                        string oldLdText;
+                        ldBackup = ldFile + "bak";
                         // File.Move throws if the target exists, so a leftover backup from an
                         // interrupted run is removed first.
-                        if (System.IO.File.Exists(ldFile1))
+                        if (System.IO.File.Exists(ldBackup))
                         {
-                            System.IO.File.Delete(ldFile1);
+                            System.IO.File.Delete(ldBackup);
                         }
 
-                        System.IO.File.Move(ldFile, ldFile1);
+                        System.IO.File.Move(ldFile, ldBackup);
                         GenerateDefaultLd();
-                        ldFilec = System.IO.File.ReadAllText(ldFile1);
+                        oldLdText = System.IO.File.ReadAllText(ldBackup);
                         // ldFile is reused here: from this line on it holds the new script's text,
                         // not its path.
                         ldFile = System.IO.File.ReadAllText(ldFile);
                         System.IO.File.Delete(Configuration.OutputPath + "\\Default.ld");
-                        System.IO.File.Move(ldFile1, Configuration.OutputPath + "\\Default.ld");
+                        System.IO.File.Move(ldBackup, Configuration.OutputPath + "\\Default.ld");
                         // The link is skipped only when the layout is unchanged, nothing was
                         // recompiled (DoneGenO is false), no extra objects are listed and the HEX
                         // target already exists.
-                        if (ldFilec == ldFile)//相等，不变
+                        if (oldLdText == ldFile)//相等，不变
                         {
                             if (!Configuration.DoneGenO && Configuration.o_items.Count() == 0 && System.IO.File.Exists(Configuration.targetFile))//如果是在cpp构建之后构建的c文件不用执行链接命令
                             {
@@ -342,7 +342,7 @@ namespace Compiler
                     // queued lines are only drained here to keep the queue from growing.
                     while (cp.OutputQ.Count > 0)
                     {
-                        string str = cp.OutputQ.Dequeue();
+                        cp.OutputQ.Dequeue();
                     }
                     while (cp.ErrorQ.Count > 0)
                     {
@@ -542,8 +542,7 @@ namespace Compiler
                 {
                     foreach (string f in RamFiles.Trim().Split(new char[] { ';' }))//不能与memories是一样的，直接用同一作引用的话，memory的值会错误
                     {
-                        string s = f;//不能直接使用f，需要强调非引用
-                        ramdict["RAM1"].Add(s);
+                        ramdict["RAM1"].Add(f);
                     }
                 }
             }
@@ -557,7 +556,7 @@ namespace Compiler
                     // The start must parse as hex; a bad value throws and fails the task. Rounded
                     // up to 4 bytes, for example 0x801 becomes (0x801+3)/4*4 = 0x804.
                     uint startinit = Convert.ToUInt32(kvp.Value.Item1.Trim(), 16);
-                    uint startalign = (uint)((startinit + 3) / 4) * 4;  // 起始地址作4字节对齐
+                    uint startalign = (startinit + 3) / 4 * 4;  // 起始地址作4字节对齐
 
                     string startadr;
                     // An already-aligned start keeps the user's original text, so the script shows
@@ -581,7 +580,7 @@ namespace Compiler
                 if (kvp.Key.Contains("RAM"))
                 {
                     uint startinit = Convert.ToUInt32(kvp.Value.Item1.Trim(), 16);
-                    uint startalign = (uint)((startinit + 3) / 4) * 4;  // 起始地址作4字节对齐
+                    uint startalign = (startinit + 3) / 4 * 4;  // 起始地址作4字节对齐
 
                     string startadr;
                     if (startalign != startinit)
@@ -622,9 +621,8 @@ namespace Compiler
                         if (exclude_files.Count > 0)
                         {
                             sb.Append("    *(EXCLUDE_FILE(");
-                            foreach (string f in exclude_files)
+                            foreach (string file in exclude_files)
                             {
-                                string file = f;
                                 sb.Append(string.Format("*{0}.o ", Path.GetFileNameWithoutExtension(file)));
                             }
                             sb.Append(").text*);\n");
@@ -663,9 +661,8 @@ namespace Compiler
                         {
                             sb.Append(string.Format("  .text{0} : \n", rom.ToString()));
                             sb.Append("  {\n");
-                            foreach (string f in ramdict[kvp.Key])
+                            foreach (string file in ramdict[kvp.Key])
                             {
-                                string file = f;
                                 sb.Append(string.Format("    *{0}.o(.text*);\n    . = ALIGN(4);\n", Path.GetFileNameWithoutExtension(file)));
                             }
                             sb.Append("  }");
@@ -683,9 +680,8 @@ namespace Compiler
                 {
                     sb.Clear();
                     int ramIndex = int.Parse(kvp.Key.Substring(3));
-                    foreach (string f in ramdict[kvp.Key])
+                    foreach (string file in ramdict[kvp.Key])
                     {
-                        string file = f;
                         sb.Append(string.Format("    *{0}.o(.text*);\n    . = ALIGN(4);\n", Path.GetFileNameWithoutExtension(file)));
                     }
                     ldText = ldText.Replace(string.Format("$$$RAM_TEXT{0}$$$", ramIndex.ToString()), sb.ToString());
@@ -694,7 +690,7 @@ namespace Compiler
 
             // The template is written over the same Default.ld path that Execute compares and
             // restores.
-            string ldPath = Configuration.OutputPath + "\\Default.ld"; ;
+            string ldPath = Configuration.OutputPath + "\\Default.ld";
             System.IO.File.WriteAllText(ldPath, ldText);
             return ldPath;
         }
@@ -817,7 +813,7 @@ namespace Compiler
                 // A path without a drive colon is taken as relative to the project folder.
                 if (!ldFileName.Contains(":"))
                 {
-                    ldFileName = Path.GetDirectoryName(Configuration.project_path) + @"\" + ldFileName.Trim(); ;
+                    ldFileName = Path.GetDirectoryName(Configuration.project_path) + @"\" + ldFileName.Trim();
                 }
                 if (System.IO.File.Exists(ldFileName))
                 {
@@ -878,7 +874,7 @@ namespace Compiler
 
             // Any processor other than Cortex-M0 is linked as Cortex-M3 (armv7m). This choice must
             // match the thumb multilib folders picked below.
-            if (Configuration.processor == "Cortex-M0")
+            if (Configuration.processor == Configuration.CortexM0)
             {
                 str += " --target=armv6m-none-eabi -mcpu=cortex-m0 -mfloat-abi=soft -gdwarf-3 ";
             }
@@ -1004,7 +1000,7 @@ namespace Compiler
                     LibName = "-lgcc_n";
                 else
                     LibName = "-lgcc";
-                if (Configuration.processor == "Cortex-M0")
+                if (Configuration.processor == Configuration.CortexM0)
                 {
                     // Library folders follow the toolchain's multilib layout: thumb\v6m for
                     // Cortex-M0, thumb\v7-m otherwise.
@@ -1045,8 +1041,7 @@ namespace Compiler
         {
             JsonSerializer serializer = new JsonSerializer();
             JsonTextReader reader = new JsonTextReader(new StringReader(str));
-            Object obj = serializer.Deserialize(reader, type);
-            return obj;
+            return serializer.Deserialize(reader, type);
         }
         /// <summary>
         /// RV32 counterpart of GetParameters. processor is passed as the -march value and also
@@ -1067,7 +1062,7 @@ namespace Compiler
                     ldFileName = LDFilePath.Trim();
                     if (!ldFileName.Contains(":"))
                     {
-                        ldFileName = Path.GetDirectoryName(Configuration.project_path) + @"\" + ldFileName.Trim(); ;
+                        ldFileName = Path.GetDirectoryName(Configuration.project_path) + @"\" + ldFileName.Trim();
                     }
                     Configuration.ldFileName = ldFileName;
                 }

@@ -259,12 +259,12 @@ using MessagePrint = Action<CProcess>;
             cparam = cparam + " -" + Configuration.OptimizationLevel + " ";
             cparam += " -mno-global-merge ";
             if (CExtraOption != null) cparam = cparam + CExtraOption + " ";
-            if (Configuration.processor == "Cortex-M0")
+            if (Configuration.processor == Configuration.CortexM0)
             {
                 cparam += "-ffunction-sections -fdata-sections --target=armv6m-none-eabi -mcpu=cortex-m0 -c -gdwarf-3 -fpack-struct=4 ";
 
             }
-            else if (Configuration.processor == "Cortex-M7")
+            else if (Configuration.processor == Configuration.CortexM7)
             {
                 cparam += "-ffunction-sections -fdata-sections --target=armv6m-none-eabi -mcpu=cortex-m7 -c -gdwarf-3 -fpack-struct=4 ";
 
@@ -299,9 +299,7 @@ using MessagePrint = Action<CProcess>;
             {
                 foreach (var dir in Configuration.llvm_sys_include)
                 {
-                    string tempdir = dir;
-
-                    cparam = cparam + "-" + Configuration.SearchOptions("GCCCInclude").paraname + "\"" + tempdir.Trim() + "\" ";
+                    cparam = cparam + "-" + Configuration.SearchOptions("GCCCInclude").paraname + "\"" + dir.Trim() + "\" ";
                 }
             }
             if (CExtraOption == null || !CExtraOption.Contains("-nostdinc"))
@@ -349,12 +347,12 @@ using MessagePrint = Action<CProcess>;
             }
 
             if (SExtraOption != null) cparam = cparam + SExtraOption + " ";
-            if (Configuration.processor == "Cortex-M0")
+            if (Configuration.processor == Configuration.CortexM0)
             {
                 cparam += " --target=armv6m-none-eabi -mcpu=cortex-m0 -c -gdwarf-3 -integrated-as ";
 
             }
-            else if (Configuration.processor == "Cortex-M7")
+            else if (Configuration.processor == Configuration.CortexM7)
             {
                 cparam += " -mcpu=cortex-m7 -c -gdwarf-3 -integrated-as ";
 
