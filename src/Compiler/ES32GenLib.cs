@@ -47,14 +47,14 @@ namespace Compiler
                 }
                 ProcessInfo pif = new ProcessInfo(Configuration.LIBGEN, GetParameters(), Configuration.gcc_bin, null, null, Print);
                 SyncProcess sp = new SyncProcess(pif);
-                int ihr = sp.Execute();
+                int exitCode = sp.Execute();
                 while (!sp.IsExited()) System.Threading.Thread.Sleep(10);
 
                 // Tool errors are turned into logged errors by Print; an archiver that fails without a
                 // message it can parse is caught by its exit code.
-                if (Log.HasLoggedErrors || ihr != 0)
+                if (Log.HasLoggedErrors || exitCode != 0)
                 {
-                    if (!Log.HasLoggedErrors) Log.LogError(string.Empty, string.Empty, string.Empty, pif.Exe, 0, 0, 0, 0, string.Format("执行失败，错误码:0x{0}", Convert.ToString(ihr, 16)));
+                    if (!Log.HasLoggedErrors) Log.LogError(string.Empty, string.Empty, string.Empty, pif.Exe, 0, 0, 0, 0, string.Format("执行失败，错误码:0x{0}", Convert.ToString(exitCode, 16)));
                     this.continueSwitch = 0;
                     return false;
                 }
@@ -68,7 +68,7 @@ namespace Compiler
                     string strip_parameter = "-g \"" + lib_path + "\"";
                     pif = new ProcessInfo(Configuration.STRIP, strip_parameter, Configuration.gcc_bin, null, null, Print);
                     sp = new SyncProcess(pif);
-                    ihr = sp.Execute();
+                    exitCode = sp.Execute();
                     while (!sp.IsExited()) System.Threading.Thread.Sleep(10);
 
                     if (Log.HasLoggedErrors)

@@ -130,8 +130,8 @@ namespace Compiler
                     // decides both the return value and continueSwitch.
                     if (!HasIDB())
                     {
-                        var Result1 = IDBpro(1);
-                        if (Result1)
+                        var result = IDBpro(1);
+                        if (result)
                         {
                             continueSwitch = 1;
                         }
@@ -139,12 +139,12 @@ namespace Compiler
                         {
                             continueSwitch = 0;
                         }
-                        return Result1;
+                        return result;
                     }
                     else
                     {
-                        var Result2 = IDBpro(2);
-                        if (Result2)
+                        var result = IDBpro(2);
+                        if (result)
                         {
                             continueSwitch = 1;
                         }
@@ -152,7 +152,7 @@ namespace Compiler
                         {
                             continueSwitch = 0;
                         }
-                        return Result2;
+                        return result;
                     }
                 }
                 #endregion
